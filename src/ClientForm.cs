@@ -259,6 +259,13 @@ internal sealed class TrafficSampler : IDisposable
   private ulong latestTime;
   private Exception? lastFailure;
 
+  internal TrafficSampler(Func<Native.Status>? read = null, Func<ulong>? clock = null)
+  {
+    this.read = read ?? ReadNative;
+    this.clock = clock ?? Native.GetTickCount64;
+    loop = Run(TimeSpan.FromSeconds(1));
+  }
+
   private async Task Run(TimeSpan interval)
   {
     using var timer = new PeriodicTimer(interval);

@@ -126,16 +126,16 @@ internal static class Native
         runtimeStatus=view.RuntimeStatus,platformError=view.PlatformError,popId=Text(view.PopId,37),
         remoteError=Text(view.RemoteError,64),networkSummary=Text(view.NetworkSummary,8192),
         currentTick=GetTickCount64()};
-    internal static unsafe (byte[] platform,object[] entries,ConnectionProfile profile)Parse(Catalog catalog,Profile profile)
+    internal static unsafe (byte[] platform,object[] entries,ConnectionProfile profile)Parse(Catalog*catalog,Profile profile)
     {
         // Count comes from native code and is used to walk Entries by pointer, so anything over
         // the 128 records that fit in the fixed 81408-byte buffer is refused before reading.
-        if(catalog.Count>128)throw new InvalidOperationException("平台配置超出客户端容量。");
-        var platform=new ReadOnlySpan<byte>(catalog.PlatformId,16).ToArray();
-        var entries=new object[(int)catalog.Count];
+        if(catalog->Count>128)throw new InvalidOperationException("平台配置超出客户端容量。");
+        var platform=new ReadOnlySpan<byte>(catalog->PlatformId,16).ToArray();
+        var entries=new object[(int)catalog->Count];
         // Entries is raw storage reinterpreted as consecutive Entry records; this is only valid
         // while sizeof(Entry) stays 636, which CheckAbi enforces.
-        var sequence=(Entry*)catalog.Entries;
+        var sequence=(Entry*)catalog->Entries;
         for(int i=0;i<entries.Length;i++){
             var raw=sequence[i];
             entries[i]=new{kind=Text(raw.Kind,16),id=Text(raw.Id,37),
