@@ -41,14 +41,14 @@ internal sealed class Gateway : IDisposable
     _ => Task.FromException<object>(new InvalidOperationException("操作不可用。"))
   };
 
-  internal static string Diagnostics(bool clear)
+  internal static unsafe string Diagnostics(bool clear)
   {
     lock (Serial)
     {
       var json = new byte[64 * 1024];
       if (Native.sdwan_desktop_diagnostics(clear ? 1 : 0, json, (uint)json.Length, out var error) != 0)
         throw new InvalidOperationException($"诊断信息暂不可用（错误 {error}）。");
-      return Encoding.UTF8.GetString(json, 0, Array.IndexOf(json, (byte)0));
+      fixed (byte* text = json) return Native.Text(text, json.Length);
     }
   }
 

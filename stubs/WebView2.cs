@@ -125,7 +125,7 @@ namespace Microsoft.Web.WebView2.Core
       NavigationStarting?.Invoke(this, starting);
       if (starting.Cancel) return;
       var request = new CoreWebView2WebResourceRequestedEventArgs(new(uri, "GET"));
-      if (filters.Any(filter => filter == "*" || uri.StartsWith(filter.TrimEnd('*'), StringComparison.Ordinal)))
+      if (filters.Any(filter => uri.StartsWith(filter.TrimEnd('*'), StringComparison.Ordinal)))
         WebResourceRequested?.Invoke(this, request);
       source = uri;
       NavigationCompleted?.Invoke(this, new(request.Response?.StatusCode == 200));
