@@ -286,16 +286,12 @@ internal sealed class TrafficSampler : IDisposable
     Task active;
     lock (sync)
     {
-      if (stopping.IsCancellationRequested)
-      {
-        stopping.Token.ThrowIfCancellationRequested();
-      }
+      stopping.Token.ThrowIfCancellationRequested();
       // Callers join a read that is still running instead of starting a second native call at the
       // same time.
       if (pending is { IsCompleted: false })
       {
-        active = pending;
-        return active;
+        return pending;
       }
       started = revision;
       active = pending = Task.Run(() =>
