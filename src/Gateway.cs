@@ -56,7 +56,7 @@ internal sealed class Gateway : IDisposable
   {
     try
     {
-      await Run(() => Release()).ConfigureAwait(false);
+      await Run(Release).ConfigureAwait(false);
     }
     finally
     {
